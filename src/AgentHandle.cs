@@ -1,0 +1,50 @@
+using System;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+using pkcs11.certstoreupdater;
+
+unsafe internal partial class AgentHandle: IDisposable
+{
+    public AgentHandle()
+    {
+        m_ptr = null;
+    }
+
+    private AgentHelper* m_ptr;
+
+    /// <summary>
+    /// Takes ownership of ptr. The old helper is destroyed and deleted only when it differs, so
+    /// resetting with the same pointer keeps it alive.
+    /// </summary>
+    public void Reset(AgentHelper* ptr)
+    {
+        AgentHelper* ptr2 = m_ptr;
+        if (ptr != ptr2)
+        {
+            if (ptr2 != null)
+            {
+                AgentHelper* value = ptr2;
+                Native.DestroyAgentHelper(value);
+                Native.delete(value);
+            }
+            m_ptr = ptr;
+        }
+    }
+
+    [HandleProcessCorruptedStateExceptions]
+    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+    {
+        if (A_0)
+        {
+            ReleaseOnDispose();
+            return;
+        }
+        ReleaseOnFinalize();
+    }
+
+    public void Dispose()
+    {
+        this.Dispose(true);
+        GC.SuppressFinalize(this);
+    }
+}

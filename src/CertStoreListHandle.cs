@@ -1,0 +1,42 @@
+using System;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+
+unsafe internal partial class CertStoreListHandle: IDisposable
+{
+    /// <summary>
+    /// Returns the raw pointer without giving up ownership; it becomes invalid once the handle
+    /// releases it.
+    /// </summary>
+    public std.ce* GetRef()
+    {
+        return this.m_ptr;
+    }
+
+    [HandleProcessCorruptedStateExceptions]
+    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+    {
+        if (A_0)
+        {
+            ReleaseOnDispose();
+            return;
+        }
+        ReleaseOnFinalize();
+    }
+
+    public void Dispose()
+    {
+        Dispose(true);
+        GC.SuppressFinalize(this);
+    }
+
+    /// <summary>
+    /// The handle takes ownership of ptr, and dispose or finalization releases it.
+    /// </summary>
+    public CertStoreListHandle(std.ce* ptr)
+    {
+        m_ptr = ptr;
+    }
+
+    private std.ce* m_ptr;
+}

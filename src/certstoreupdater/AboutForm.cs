@@ -1,0 +1,104 @@
+using System;
+using System.Drawing;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+
+namespace certstoreupdater
+{
+
+	public class AboutForm : Form
+	{
+		private PictureBox pictureBox;
+
+		private TextBox versionTextBox;
+
+		private Image image;
+
+		private System.ComponentModel.Container components;
+
+		private void DisposeComponents()
+		{
+			System.ComponentModel.Container container = components;
+			if (container != null)
+			{
+				((IDisposable)container).Dispose();
+			}
+		}
+
+		/// <summary>
+		/// The layout uses the image size, so the image must be set before this runs. The client
+		/// area is the image height plus 13 for the version line under it.
+		/// </summary>
+		private void InitializeComponent()
+		{
+			pictureBox = new PictureBox();
+			versionTextBox = new TextBox();
+			((System.ComponentModel.ISupportInitialize)pictureBox).BeginInit();
+			SuspendLayout();
+			Point point2 = new Point(0, 0);
+			pictureBox.Location = point2;
+			pictureBox.Name = "pictureBox";
+			Size size2 = new Size(image.Width, image.Height);
+			pictureBox.Size = size2;
+			pictureBox.TabIndex = 0;
+			pictureBox.TabStop = false;
+			pictureBox.Click += pictureBox2_Click;
+			Color controlDark = SystemColors.ControlDark;
+			versionTextBox.BackColor = controlDark;
+			versionTextBox.BorderStyle = BorderStyle.None;
+			Point point = new Point(5, image.Height);
+			versionTextBox.Location = point;
+			versionTextBox.Name = "versionTextBox";
+			versionTextBox.ReadOnly = true;
+			Size size = new Size(463, 13);
+			versionTextBox.Size = size;
+			versionTextBox.TabIndex = 1;
+			versionTextBox.TabStop = false;
+			Color controlDark2 = SystemColors.ControlDark;
+			base.BackColor = controlDark2;
+			Size size3 = new Size(image.Width, image.Height + 13);
+			ClientSize = size3;
+			Controls.Add(versionTextBox);
+			Controls.Add(pictureBox);
+			FormBorderStyle = FormBorderStyle.None;
+			MaximizeBox = false;
+			MinimizeBox = false;
+			Name = "AboutForm";
+			SizeGripStyle = SizeGripStyle.Hide;
+			StartPosition = FormStartPosition.CenterScreen;
+			((System.ComponentModel.ISupportInitialize)pictureBox).EndInit();
+			ResumeLayout(false);
+			PerformLayout();
+		}
+
+		/// <summary>
+		/// The form has no border or buttons, so a click on the picture is how it closes.
+		/// </summary>
+		private void pictureBox2_Click(object sender, EventArgs e)
+		{
+			Close();
+		}
+
+		/// <summary>
+		/// Components are disposed first; the base dispose runs even if that throws.
+		/// </summary>
+		[HandleProcessCorruptedStateExceptions]
+		protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+		{
+			if (A_0)
+			{
+				try
+				{
+					DisposeComponents();
+				}
+				finally
+				{
+					base.Dispose(true);
+				}
+				return;
+			}
+			base.Dispose(false);
+		}
+	}
+}

@@ -47,4 +47,14 @@ unsafe internal partial class AgentHandle: IDisposable
         this.Dispose(true);
         GC.SuppressFinalize(this);
     }
+
+    private void ReleaseOnDispose()
+    {
+        Reset(null);
+    }
+
+    private void ReleaseOnFinalize()
+    {
+        Reset(null);
+    }
 }

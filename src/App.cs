@@ -35,6 +35,17 @@ class App
         return m_stringResources;
     }
 
+    /// <summary>
+    /// Runs the message loop with the form until it closes; the exit code is 0. The form starts
+    /// minimized, which hides it in the tray.
+    /// </summary>
+    public int show(Form form)
+    {
+        form.WindowState = FormWindowState.Minimized;
+        Application.Run(form);
+        return 0;
+    }
+
     public bool checkSingleInstance()
     {
         //CONFIGURAR EL PROCESO SOLO PUEDE INICIARSE UNA VEZ

@@ -39,4 +39,20 @@ unsafe internal partial class CertStoreListHandle: IDisposable
     }
 
     private std.ce* m_ptr;
+
+    private void ReleaseOnDispose()
+    {
+        std.ce* ptr = m_ptr;
+        m_ptr = null;
+        if (ptr != null)
+        {
+            Native.DestroyCertList(ptr);
+            Native.delete(ptr);
+        }
+    }
+
+    private void ReleaseOnFinalize()
+    {
+        ReleaseOnDispose();
+    }
 }

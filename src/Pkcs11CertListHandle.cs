@@ -62,4 +62,14 @@ unsafe internal partial class Pkcs11CertListHandle: IDisposable
     }
 
     private CertListPackage* m_ptr;
+
+    private void ReleaseOnDispose()
+    {
+        Reset(null);
+    }
+
+    private void ReleaseOnFinalize()
+    {
+        Reset(null);
+    }
 }

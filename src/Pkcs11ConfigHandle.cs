@@ -62,4 +62,14 @@ internal partial class Pkcs11ConfigHandle : IDisposable
             m_ptr = ptr;
         }
     }
+
+    private unsafe void ckw()
+    {
+        Reset(null);
+    }
+
+    private unsafe void ckx()
+    {
+        Reset(null);
+    }
 }

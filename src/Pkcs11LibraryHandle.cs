@@ -82,4 +82,14 @@ unsafe internal partial class Pkcs11LibraryHandle: IDisposable
     }
 
     private Pkcs11Helper* m_ptr;
+
+    private void ReleaseOnDispose()
+    {
+        Reset(null);
+    }
+
+    private void ReleaseOnFinalize()
+    {
+        Reset(null);
+    }
 }

@@ -64,4 +64,14 @@ internal partial class UserInfoHandle : IDisposable
             m_ptr = ptr;
         }
     }
+
+    private unsafe void clb()
+    {
+        Reset(null);
+    }
+
+    private unsafe void clc()
+    {
+        Reset(null);
+    }
 }

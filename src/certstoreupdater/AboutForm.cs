@@ -17,6 +17,15 @@ namespace certstoreupdater
 
 		private System.ComponentModel.Container components;
 
+		public AboutForm(InstallSettings installSettings)
+		{
+			System.Resources.ResourceManager resources = new System.Resources.ResourceManager("certstoreupdater.certstoreupdater.bitmaps", System.Reflection.Assembly.GetExecutingAssembly());
+			image = (Image)resources.GetObject("about");
+			InitializeComponent();
+			pictureBox.Image = image;
+			versionTextBox.Text = "Version " + InstallSettings.getVersion();
+		}
+
 		private void DisposeComponents()
 		{
 			System.ComponentModel.Container container = components;

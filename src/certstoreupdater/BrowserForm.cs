@@ -22,7 +22,41 @@ namespace certstoreupdater
 
     #endregion Member variables
 
+    private Uri m_authorizeUri;
+
+    public BrowserForm(BrowserType btype, Uri authorizeUri, Uri redirectUri, bool maximizedScreen)
+    {
+      m_authzResponse = new AuthzResponseBuffer();
+      m_authorizeUri = authorizeUri;
+      m_redirectUri = redirectUri;
+      InitializeComponent(btype, maximizedScreen);
+      this.Load += new EventHandler(this.browserForm_Load);
+    }
+
     #region Member functions
+
+    private void browserForm_Load(object sender, EventArgs e)
+    {
+      webBrowser.Navigate(m_authorizeUri);
+    }
+
+    /// <summary>
+    /// The redirect ends the dialog: its code, state and error go into the response.
+    /// </summary>
+    unsafe private void documentCompletedEvent(object sender, WebBrowserDocumentCompletedEventArgs e)
+    {
+      if (e.Url == null || !hasFinished(e.Url))
+      {
+        return;
+      }
+      System.Collections.Specialized.NameValueCollection query = HttpUtility.ParseQueryString(e.Url.Query);
+      AuthzResponse* response = m_authzResponse.GetPointer();
+      Native.SetBuffer(&response->code, query["code"]);
+      Native.SetBuffer(&response->state, query["state"]);
+      Native.SetBuffer(&response->error, query["error_description"] ?? query["error"]);
+      this.DialogResult = DialogResult.OK;
+      Close();
+    }
 
     public void stop()
     {

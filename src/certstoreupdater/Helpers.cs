@@ -28,6 +28,12 @@ namespace certstoreupdater {
 	}
 
 	internal struct NativeCalls {
+		public const uint TDF_ALLOW_DIALOG_CANCELLATION = 0x8;
+		public const uint TDCBF_CLOSE_BUTTON = 0x20;
+		/// <summary>MAKEINTRESOURCE(-2).</summary>
+		public unsafe static readonly char* TD_ERROR_ICON = (char*)0xFFFE;
+		public const int IDCLOSE = 8;
+
 		/// <summary>
 		/// SetLastError keeps the Win32 error code for Marshal.GetLastWin32Error after a failed
 		/// call.

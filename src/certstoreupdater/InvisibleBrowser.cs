@@ -17,7 +17,50 @@ namespace certstoreupdater
     
     #endregion Member variables
 
+    private Uri m_logoutUri;
+    private bool m_logoutFinished;
+
+    /// <summary>
+    /// Time the logout page has to load before the logout goes on without it.
+    /// </summary>
+    private const int LogoutTimeoutMs = 10000;
+
+    public InvisibleBrowser(Uri logoutUri)
+    {
+      m_authzResponse = new AuthzResponseBuffer();
+      m_logoutUri = logoutUri;
+      init();
+    }
+
     #region Member functions
+
+    /// <summary>
+    /// Loads the logout page and waits, handling messages, until it has loaded.
+    /// </summary>
+    public void logout()
+    {
+      m_logoutFinished = false;
+      m_webBrowser.Navigate(m_logoutUri);
+      DateTime deadline = DateTime.UtcNow.AddMilliseconds(LogoutTimeoutMs);
+      while (!m_logoutFinished && DateTime.UtcNow < deadline)
+      {
+        Application.DoEvents();
+        System.Threading.Thread.Sleep(10);
+      }
+    }
+
+    private void documentCompletedLogoutEvent(object sender, WebBrowserDocumentCompletedEventArgs e)
+    {
+      try
+      {
+        clearAuthenticationCache();
+      }
+      catch (NotImplementedException)
+      {
+        // Mono's HtmlDocument has no ExecCommand: there is no cache to clear.
+      }
+      m_logoutFinished = true;
+    }
 
     public void clearAuthenticationCache()
     {
@@ -64,6 +107,7 @@ namespace certstoreupdater
       {
         try
         {
+          m_webBrowser.Dispose();
         }
         finally
         {

@@ -9,6 +9,14 @@ namespace certstoreupdater
         private ResourceManager m_stringResources;
         private UpdaterSettings m_updaterSettings;
 
+        public MainEidasForm(ResourceManager stringResources, UpdaterSettings updaterSettings, EidasSessionManager sessionManager)
+            : base(stringResources, updaterSettings, sessionManager)
+        {
+            m_stringResources = stringResources;
+            m_updaterSettings = updaterSettings;
+            applicationReady();
+        }
+
         protected override void initializeCustomComponent()
         {
 
@@ -42,6 +50,7 @@ namespace certstoreupdater
             disableCtxMenuButtons();
             if (settingsEidasForm.ShowDialog() == DialogResult.OK)
             {
+                m_updaterSettings.save();
                 updateCtxMenuButtons();
                 return false;
             }

@@ -90,6 +90,157 @@ namespace certstoreupdater
         protected Byte m_isAppOpenProcess;
         private bool m_firstShow;
 
+        /// <summary>
+        /// Builds the session manager, the application and the agent around the given session
+        /// manager, then the window, the tray icon and its state icons.
+        /// </summary>
+        protected MainForm(ResourceManager stringResources, UpdaterSettings updaterSettings, AbstractSessionManager sessionManager)
+        {
+            this.stringResources = stringResources;
+            m_installSettings = updaterSettings.installSettings();
+            m_cspSettings = updaterSettings.cspSettings();
+            m_sessionManager = new SessionManager(sessionManager, stringResources);
+            updaterApp = new UpdaterApp(m_installSettings, m_cspSettings, m_sessionManager, stringResources);
+            m_agentHelper = new AgentHandle();
+            m_isAppOpenProcess = 0;
+            m_firstShow = true;
+            InitializeComponent();
+            mainFormResources = new ComponentResourceManager(typeof(MainForm));
+            closedSessionIcon = (Icon)mainFormResources.GetObject("closedSessionIcon");
+            openedSessionIcon = (Icon)mainFormResources.GetObject("openedSessionIcon");
+            connectingTrustedX = (Icon)mainFormResources.GetObject("connectingIcon");
+            initStatusIconsForCertListView(certListView);
+            m_sessionManager.setAuthListener(this);
+            unsafe
+            {
+                m_agentHelper.Reset(Native.CreateAgentHelper(m_sessionManager));
+            }
+        }
+
+        /// <summary>
+        /// Opens the session and fills the window's list; a failure is shown and leaves the tray
+        /// Disconnected.
+        /// </summary>
+        protected void openAppSession()
+        {
+            if (m_isAppOpenProcess != 0)
+            {
+                return;
+            }
+            m_isAppOpenProcess = 1;
+            try
+            {
+                disableCtxMenuButtons();
+                updaterApp.openSession();
+                refreshCertListView(certListView, updaterApp);
+                changeApplicationState(AppState.Connected, true);
+            }
+            catch (Exception ex)
+            {
+                changeApplicationState(AppState.Disconnected, false);
+                showError(ErrorContext.OpenSession(), ex);
+            }
+            finally
+            {
+                m_isAppOpenProcess = 0;
+                updateCtxMenuButtons();
+            }
+        }
+
+        /// <summary>
+        /// Closes whatever is open; with nothing open it only shows the Disconnected state.
+        /// </summary>
+        protected void closeAppSession()
+        {
+            try
+            {
+                if (updaterApp.isSessionOpen() || m_sessionManager.isSessionOpen())
+                {
+                    updaterApp.closeSession();
+                }
+            }
+            catch (Exception ex)
+            {
+                showError(ErrorContext.CloseSession(), ex);
+            }
+            certListView.Items.Clear();
+            changeApplicationState(AppState.Disconnected, false);
+        }
+
+        /// <summary>
+        /// Shows the state in the tray icon and its tooltip; Connected also shows the balloon when
+        /// notify is set.
+        /// </summary>
+        protected void changeApplicationState(AppState state, bool notify)
+        {
+            Icon icon = closedSessionIcon;
+            if (state == AppState.Connected)
+            {
+                icon = openedSessionIcon;
+            }
+            else if (state == AppState.Connecting)
+            {
+                icon = connectingTrustedX;
+            }
+            notifyIcon1.Icon = icon;
+            string user = m_sessionManager.userName() ?? "-";
+            notifyIcon1.Text = tipResizeSize(stringResources.GetString("tooltip.user"), user, stringResources.GetString("tooltip.state." + state));
+            notifyIcon1.Visible = true;
+            if (state == AppState.Connected && notify)
+            {
+                showNotification(getConnectedNotificationText());
+            }
+        }
+
+        private unsafe void certListView_ItemActivate(object sender, EventArgs e)
+        {
+            foreach (ListViewItem item in certListView.SelectedItems)
+            {
+                NativeBuffer keyId = default(NativeBuffer);
+                Native.SetBuffer(&keyId, (string)item.Tag);
+                try
+                {
+                    processSelectedCert(&keyId, updaterApp);
+                }
+                finally
+                {
+                    Native.FreeBuffer(&keyId);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Adds a row per certificate: subject, expiration, the image of its kind, and its
+        /// thumbprint in Tag.
+        /// </summary>
+        private unsafe void refreshCertListView(ListView listView, std.ce* certs, CertVisualStatus status)
+        {
+            foreach (System.Security.Cryptography.X509Certificates.X509Certificate2 cert in Native.Certs(certs))
+            {
+                ListViewItem item = new ListViewItem(cert.Subject, (int)status);
+                item.SubItems.Add(cert.NotAfter.ToShortDateString());
+                item.Tag = cert.Thumbprint;
+                listView.Items.Add(item);
+            }
+        }
+
+        /// <summary>
+        /// Shows the certificate whose thumbprint is keyId; false when the list has none.
+        /// </summary>
+        private unsafe bool processSelectedCert(NativeBuffer* keyId, std.ce* certs)
+        {
+            string thumbprint = MarshalString.convert(keyId);
+            foreach (System.Security.Cryptography.X509Certificates.X509Certificate2 cert in Native.Certs(certs))
+            {
+                if (cert.Thumbprint == thumbprint)
+                {
+                    System.Security.Cryptography.X509Certificates.X509Certificate2UI.DisplayCertificate(cert, Handle);
+                    return true;
+                }
+            }
+            return false;
+        }
+
         /*******************
          * ** PROTECTED ***
         ********************/

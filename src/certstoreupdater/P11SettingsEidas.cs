@@ -8,6 +8,53 @@ namespace certstoreupdater {
         private string m_configFolder;
         private bool m_changesPendding;
 
+        public P11SettingsEidas(string configFolder) {
+            m_configFolder = configFolder;
+            m_p11Config = new Pkcs11ConfigHandle();
+            m_changesPendding = false;
+        }
+
+        /// <summary>
+        /// Reads p11eidas.cnf from the configuration folder; no changes are pending after it.
+        /// </summary>
+        public unsafe void load() {
+            string path = System.IO.Path.Combine(m_configFolder, "p11eidas.cnf");
+            pkcs11.certstoreupdater.Pkcs11ConfigEidas* config = (pkcs11.certstoreupdater.Pkcs11ConfigEidas*) Module1.@new( (ulong) sizeof(pkcs11.certstoreupdater.Pkcs11ConfigEidas) );
+            NativeBuffer* fields = (NativeBuffer*) config;
+            try {
+                Native.SetBuffer( &config->path, path );
+                using ( ConfigFile file = new ConfigFile( path ) ) {
+                    file.load();
+                    for ( int i = 1; i < pkcs11.certstoreupdater.Pkcs11ConfigEidas.FieldCount; i++ ) {
+                        string[] key = pkcs11.certstoreupdater.Pkcs11ConfigEidas.Keys[i - 1];
+                        Native.SetBuffer( fields + i, file.getVariable( key[0], key[1] ) );
+                    }
+                }
+            }
+            catch {
+                Module1.bod( config );
+                Module1.delete( (void*) config );
+                throw;
+            }
+            this.m_p11Config.Reset( config );
+            m_changesPendding = false;
+        }
+
+        /// <summary>
+        /// Stores the proxy values; a change marks the configuration pending.
+        /// </summary>
+        public unsafe void setProxy( string host, string port, string user, string password ) {
+            pkcs11.certstoreupdater.Pkcs11ConfigEidas* config = m_p11Config.GetRef();
+            string[] values = { host, port, user, password };
+            NativeBuffer* fields = &config->proxyHost;
+            for ( int i = 0; i < values.Length; i++ ) {
+                if ( Native.GetString( fields + i ) != values[i] ) {
+                    Native.SetBuffer( fields + i, values[i] );
+                    m_changesPendding = true;
+                }
+            }
+        }
+
         /// <summary>
         /// Changes are written only when some are pending, and the pending flag is then cleared.
         /// </summary>

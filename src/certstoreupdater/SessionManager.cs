@@ -14,6 +14,176 @@ namespace certstoreupdater
     /// </summary>
     public class SessionManager : IDisposable
     {
+        public SessionManager(AbstractSessionManager sessionManager, System.Resources.ResourceManager stringResources)
+        {
+            m_sessionManager = sessionManager;
+            m_stringResources = stringResources;
+            m_userInfo = new UserInfoHandle();
+            m_isOpen = false;
+        }
+
+        /// <summary>
+        /// Does nothing while a valid session is open; otherwise starts the session manager again
+        /// and logs in.
+        /// </summary>
+        public void login()
+        {
+            if (isValidSession())
+            {
+                return;
+            }
+            m_sessionManager.init();
+            authenticationStartedEvent();
+            authN();
+        }
+
+        private unsafe void authN()
+        {
+            UserInfo* userInfo = (UserInfo*)Module1.@new((ulong)sizeof(UserInfo));
+            try
+            {
+                m_sessionManager.authN(userInfo, m_userInfo.GetPointer());
+            }
+            catch
+            {
+                Module1.boe(userInfo);
+                Module1.delete(userInfo);
+                throw;
+            }
+            m_userInfo.Reset(userInfo);
+            m_isOpen = true;
+        }
+
+        /// <summary>
+        /// The session is closed even when the server's logout fails.
+        /// </summary>
+        public unsafe void logout()
+        {
+            if (!m_isOpen)
+            {
+                return;
+            }
+            try
+            {
+                m_sessionManager.logout(m_userInfo.GetPointer());
+            }
+            finally
+            {
+                m_userInfo.Reset(null);
+                m_isOpen = false;
+            }
+        }
+
+        /// <summary>
+        /// Open, marked valid and not expired.
+        /// </summary>
+        public unsafe bool isValidSession()
+        {
+            UserInfo* userInfo = m_userInfo.GetPointer();
+            return m_isOpen && userInfo != null && userInfo->valid != 0 && DateTime.UtcNow.Ticks < userInfo->expiry;
+        }
+
+        public unsafe string userName()
+        {
+            UserInfo* userInfo = m_userInfo.GetPointer();
+            return userInfo == null ? null : Native.GetString(&userInfo->user);
+        }
+
+        /// <summary>
+        /// The agent's login: with no valid session, logs in and then always tells the listener
+        /// that the asynchronous login finished, whatever its outcome.
+        /// </summary>
+        private void agentLogin()
+        {
+            if (isValidSession())
+            {
+                return;
+            }
+            try
+            {
+                m_sessionManager.init();
+                authenticationStartedEvent();
+                authN();
+            }
+            finally
+            {
+                asyncAuthnFinishedEvent();
+            }
+        }
+
+        /// <summary>
+        /// Authorizes an operation for the card's driver; answers "user token". An operation that
+        /// needs authorization gets its own token through authZ.
+        /// </summary>
+        public unsafe string authorize(ServiceOperation operation)
+        {
+            agentLogin();
+            if (!needsAuthz(operation))
+            {
+                UserInfo* userInfo = m_userInfo.GetPointer();
+                return Native.GetString(&userInfo->user) + " " + Native.GetString(&userInfo->token);
+            }
+            using (UserInfoHandle authorized = authZ(operation))
+            {
+                return Native.GetString(&authorized.GetPointer()->user) + " " + Native.GetString(&authorized.GetPointer()->token);
+            }
+        }
+
+        /// <summary>
+        /// The user's sign identities (JSON), after authorizing ObtainPublicKeyInformations.
+        /// </summary>
+        public unsafe string signIdentities()
+        {
+            agentLogin();
+            using (UserInfoHandle authorized = authZ(ServiceOperation.ObtainPublicKeyInformations))
+            {
+                NativeBuffer identities = default(NativeBuffer);
+                try
+                {
+                    m_sessionManager.getSignIdentities(&identities, authorized.GetPointer());
+                    return Native.GetString(&identities);
+                }
+                catch (UpdaterException_OAuthAccessNotAllowedError)
+                {
+                    // The server refused the session's token.
+                    invalidate();
+                    throw;
+                }
+                finally
+                {
+                    Native.FreeBuffer(&identities);
+                }
+            }
+        }
+
+        private unsafe UserInfoHandle authZ(ServiceOperation operation)
+        {
+            UserInfoHandle authorized = new UserInfoHandle();
+            authorized.Reset((UserInfo*)Module1.@new((ulong)sizeof(UserInfo)));
+            NativeBuffer operationName = default(NativeBuffer);
+            Native.SetBuffer(&operationName, operation.ToString());
+            try
+            {
+                m_sessionManager.authZ(authorized.GetPointer(), m_userInfo.GetPointer(), &operationName);
+            }
+            catch (UpdaterException_OAuthAccessNotAllowedError)
+            {
+                authorized.Dispose();
+                invalidate();
+                throw;
+            }
+            catch
+            {
+                authorized.Dispose();
+                throw;
+            }
+            finally
+            {
+                Native.FreeBuffer(&operationName);
+            }
+            return authorized;
+        }
+
         /// <summary>
         /// Invalidates the native user info first, then tells the listener, so the listener already
         /// sees the session as invalid.
@@ -23,7 +193,6 @@ namespace certstoreupdater
             Native.InvalidateUserInfo(m_userInfo.op_MemberSelection());
             invalidSessionEvent();
         }
-
 
         /// <summary>
         /// Passing null turns off all later event notifications.

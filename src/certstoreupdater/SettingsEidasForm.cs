@@ -30,6 +30,21 @@ namespace certstoreupdater
         private UpdaterSettings settings;
 
 
+        public unsafe SettingsEidasForm(UpdaterSettings settings, System.Resources.ResourceManager stringResources)
+        {
+            this.settings = settings;
+            m_stringResources = stringResources;
+            InitializeComponent();
+            runStartupCheckBox.Checked = settings.cspSettings().getRunOnWindowsStartup();
+            openStartCheckBox.Checked = settings.cspSettings().getOpenSessionOnStart();
+            pkcs11.certstoreupdater.Pkcs11ConfigEidas* config = settings.p11Settings().config();
+            proxyHostTextBox.Text = Native.GetString(&config->proxyHost);
+            proxyPortTextBox.Text = Native.GetString(&config->proxyPort);
+            proxyUserTextBox.Text = Native.GetString(&config->proxyUser);
+            proxyPwdTextBox.Text = Native.GetString(&config->proxyPassword);
+            proxyPortTextBox.Validating += new CancelEventHandler(this.proxyPortValidation);
+        }
+
         /*******************
          * ** PROTECTED ***
         ********************/
@@ -70,6 +85,7 @@ namespace certstoreupdater
             {
                 settings.cspSettings().setRunOnWindowsStartup(this.runStartupCheckBox.Checked);
                 settings.cspSettings().setOpenSessionOnStart(this.openStartCheckBox.Checked);
+                settings.p11Settings().setProxy(proxyHostTextBox.Text, proxyPortTextBox.Text, proxyUserTextBox.Text, proxyPwdTextBox.Text);
             }
             catch (Exception ex)
             {

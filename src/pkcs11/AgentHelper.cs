@@ -64,7 +64,8 @@ namespace pkcs11.certstoreupdater
                 }
                 catch (IOException)
                 {
-                    // The driver went away before its answer; wait for the next one.
+                    // The driver went away before its answer, or the pipe is not free yet.
+                    Thread.Sleep(100);
                 }
             }
         }

@@ -26,6 +26,7 @@ namespace vsc.Tests
         public static readonly string CspConfig = Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".vsc", "cspeidas.cnf");
         public static readonly ResourceManager Strings = new ResourceManager("certstoreupdater.certstoreupdater.strings", typeof(certstoreupdater.UpdaterSettings).Assembly);
         private static Process s_server;
+        public static readonly ConcurrentQueue<string> ServerLog = new ConcurrentQueue<string>();
         private static readonly object s_lock = new object();
 
         private static string findRoot()
@@ -47,6 +48,8 @@ namespace vsc.Tests
                     return;
                 }
                 run("bash", "stubs/install.sh src/bin/Debug/net48");
+                // A server left by a test run that was ended holds the port.
+                Process.Start("pkill", "-f \"eidas-server.py " + ConfigFolder + "\"").WaitForExit();
                 Directory.CreateDirectory(ConfigFolder);
                 WriteP11Config("vsc");
                 Environment.SetEnvironmentVariable("P11EIDAS_CONFIG", ConfigFolder);
@@ -56,10 +59,10 @@ namespace vsc.Tests
             }
         }
 
-        public static void WriteP11Config(string clientId)
+        public static void WriteP11Config(string clientId, string url = ServerUrl)
         {
             File.WriteAllText(Path.Combine(ConfigFolder, "p11eidas.cnf"),
-                "[Server]\nUrl=" + ServerUrl + "\nClientId=" + clientId + "\nRedirectUri=" + ServerUrl + "/callback\n\n[Proxy]\nHost=\nPort=\nUser=\nPassword=\n");
+                "[Server]\nUrl=" + url + "\nClientId=" + clientId + "\nRedirectUri=" + url + "/callback\n\n[Proxy]\nHost=\nPort=\nUser=\nPassword=\n");
         }
 
         public static Process StartServer(string config, int lifetime)
@@ -67,7 +70,7 @@ namespace vsc.Tests
             Process server = Process.Start(new ProcessStartInfo("python3",
                 "stubs/eidas-server.py " + config + " " + Environment.GetEnvironmentVariable("HOME") + "/.vsc/card " + lifetime)
             { WorkingDirectory = Root, UseShellExecute = false, RedirectStandardError = true });
-            server.ErrorDataReceived += (s, e) => { };
+            server.ErrorDataReceived += (s, e) => ServerLog.Enqueue(e.Data);
             server.BeginErrorReadLine();
             for (int i = 0; i < 100; i++)
             {
@@ -94,10 +97,12 @@ namespace vsc.Tests
         /// <summary>
         /// UpdaterSettings as Module1.main makes it, loaded.
         /// </summary>
-        public static certstoreupdater.UpdaterSettings Settings()
+        public static certstoreupdater.UpdaterSettings Settings(string clientId = "vsc", string url = ServerUrl)
         {
+            WriteP11Config(clientId, url);
             certstoreupdater.UpdaterSettings settings = new certstoreupdater.UpdaterSettings(Strings);
             settings.load();
+            WriteP11Config("vsc");
             return settings;
         }
     }
@@ -163,7 +168,8 @@ namespace vsc.Tests
 
         /// <summary>
         /// Each dialog that opens is recorded (its text and its controls' texts) and handed to the
-        /// handler; without a handler, or when it returns false, it is closed.
+        /// handler; when it returns false, it is closed. Without a handler, the browser windows are
+        /// left to finish by themselves and other dialogs are closed.
         /// </summary>
         public static void OnDialog(Func<Form, bool> handler)
         {
@@ -181,7 +187,7 @@ namespace vsc.Tests
                 // Mono's message box draws its text, kept in a field of its own.
                 FieldInfo message = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
                 Dialogs.Add(form.Text + "|" + message?.GetValue(form) + "|" + string.Join("|", allTexts(form)));
-                if (s_onDialog == null || !s_onDialog(form))
+                if (s_onDialog == null ? !(form is certstoreupdater.BrowserForm) : !s_onDialog(form))
                 {
                     form.Close();
                 }

@@ -105,6 +105,9 @@ namespace certstoreupdater
             m_isAppOpenProcess = 0;
             m_firstShow = true;
             InitializeComponent();
+            // Mono's NotifyIcon(IContainer) leaves the container empty; without this the tray icon
+            // is never disposed and its finalizer hangs the exit. Adding it again is a no-op.
+            components.Add(notifyIcon1);
             mainFormResources = new ComponentResourceManager(typeof(MainForm));
             closedSessionIcon = (Icon)mainFormResources.GetObject("closedSessionIcon");
             openedSessionIcon = (Icon)mainFormResources.GetObject("openedSessionIcon");

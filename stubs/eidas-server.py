@@ -1,7 +1,8 @@
 #!/usr/bin/env python3
 """Stand-in for the eIDAS signing server (a sign-in service), for trying vsc on this machine.
 
-Listens on 127.0.0.1 at the port of [Server] Url in p11eidas.cnf. authorize signs the test user in at
+Listens on the host and port of [Server] Url in p11eidas.cnf. Its discovery document names the
+authorize, token and logout addresses. authorize signs the test user in at
 once and redirects to the redirect URI with code and state; the redirect URI answers a small page;
 token trades a code for a random access token with an expiry; signidentities answers the user's
 identities (certificates in base64, read from the folder stubs/install.sh made); logout drops the
@@ -55,7 +56,11 @@ class Handler(BaseHTTPRequestHandler):
     def do_GET(self):
         url = urlsplit(self.path)
         query = {k: v[0] for k, v in parse_qs(url.query).items()}
-        if url.path == "/authorize":
+        if url.path == "/.well-known/openid-configuration":
+            base = config["Server"]["Url"].rstrip("/")
+            self.answer(200, json.dumps({"issuer": base, "authorization_endpoint": base + "/authorize",
+                                         "token_endpoint": base + "/token", "end_session_endpoint": base + "/logout"}))
+        elif url.path == "/authorize":
             target = query.get("redirect_uri", "")
             if query.get("client_id") != client_id:
                 result = {"error": "unauthorized_client", "error_description": "Unknown client " + query.get("client_id", "")}

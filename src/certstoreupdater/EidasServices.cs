@@ -10,7 +10,8 @@ namespace certstoreupdater
 {
     /// <summary>
     /// The HTTP client of the eIDAS signing server, configured by p11eidas.cnf: [Server] Url,
-    /// ClientId, RedirectUri, and the [Proxy] values when a host is set.
+    /// ClientId, RedirectUri, and the [Proxy] values when a host is set. The authorize and logout
+    /// addresses come from the server's discovery document.
     /// </summary>
     public unsafe class EidasServices : IDisposable
     {
@@ -38,20 +39,34 @@ namespace certstoreupdater
             return new Uri(Native.GetString(&m_settings.config()->redirectUri));
         }
 
+        /// <summary>
+        /// The authorize address that the server publishes, with the login's parameters.
+        /// </summary>
         public Uri authorizeUri(string scope, string state)
         {
-            string query = "authorize?response_type=code&client_id=" + HttpUtility.UrlEncode(Native.GetString(&m_settings.config()->clientId))
+            string query = "?response_type=code&client_id=" + HttpUtility.UrlEncode(Native.GetString(&m_settings.config()->clientId))
                 + "&redirect_uri=" + HttpUtility.UrlEncode(redirectUri().ToString()) + "&state=" + HttpUtility.UrlEncode(state);
             if (scope != null)
             {
                 query += "&scope=" + HttpUtility.UrlEncode(scope);
             }
-            return new Uri(server() + query);
+            return new Uri((string)discovery()["authorization_endpoint"] + query);
         }
 
+        /// <summary>
+        /// The logout page that the server publishes.
+        /// </summary>
         public Uri logoutUri()
         {
-            return new Uri(server() + "logout?post_logout_redirect_uri=" + HttpUtility.UrlEncode(redirectUri().ToString()));
+            return new Uri((string)discovery()["end_session_endpoint"] + "?post_logout_redirect_uri=" + HttpUtility.UrlEncode(redirectUri().ToString()));
+        }
+
+        /// <summary>
+        /// The server's discovery document, which names its addresses.
+        /// </summary>
+        private Dictionary<string, object> discovery()
+        {
+            return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(send(".well-known/openid-configuration", "GET", null, null));
         }
 
         /// <summary>

@@ -62,9 +62,10 @@ namespace vsc.Tests
                     string identities = ask("identities");
                     Assert.StartsWith("OK {\"user\": \"VSC Test User\", \"identities\": [{\"label\": \"signature\"", identities);
                     string[] log = requests();
-                    Assert.Equal(new[] { "GET /authorize", "GET /callback", "POST /token", "GET /authorize", "GET /callback", "POST /token", "GET /signidentities" },
-                        log.Take(7).Select(request => request.Split('?')[0]));
-                    Assert.Contains("scope=ObtainPublicKeyInformations", log[3]);
+                    string discovery = "GET /.well-known/openid-configuration";
+                    Assert.Equal(new[] { discovery, "GET /authorize", "GET /callback", "POST /token", discovery, "GET /authorize", "GET /callback", "POST /token", "GET /signidentities" },
+                        log.Take(9).Select(request => request.Split('?')[0]));
+                    Assert.Contains("scope=ObtainPublicKeyInformations", log[5]);
                     Assert.True(Reflect.Get<UpdaterApp>(form, "updaterApp").isSessionOpen());
                     Assert.Contains("VSC Test User", tray(form));
                     Assert.EndsWith(Env.Strings.GetString("tooltip.state.Connected"), tray(form));

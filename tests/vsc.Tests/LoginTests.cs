@@ -1,4 +1,7 @@
 using System;
+using System.Linq;
+using System.Net;
+using System.Text;
 using certstoreupdater;
 using Xunit;
 
@@ -55,17 +58,53 @@ namespace vsc.Tests
         [Fact]
         public void ClosingTheLoginWindowCancelsTheLogin()
         {
+            // A server whose authorize address does not answer: the login window waits until the
+            // user closes it.
+            HttpListener server = new HttpListener();
+            server.Prefixes.Add("http://127.0.0.1:8943/");
+            server.Start();
+            server.BeginGetContext(result =>
+            {
+                HttpListenerContext context = server.EndGetContext(result);
+                byte[] body = Encoding.UTF8.GetBytes("{\"authorization_endpoint\": \"http://127.0.0.1:8942/authorize\"}");
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }, null);
+            try
+            {
+                Ui.Run(() =>
+                {
+                    UpdaterSettings settings = Env.Settings("vsc", "http://127.0.0.1:8943");
+                    using (EidasSessionManager eidas = new EidasSessionManager(settings, Env.Strings))
+                    using (SessionManager sessionManager = new SessionManager(eidas, Env.Strings))
+                    {
+                        Ui.OnDialog(dialog => false);
+                        UpdaterException_UpdaterError error = Assert.Throws<UpdaterException_UpdaterError>(() => sessionManager.login());
+                        Assert.Equal(Env.Strings.GetString("error.message.loginCancelled"), error.Message);
+                        Assert.StartsWith("Log in|", Ui.Dialogs.Single());
+                        Assert.False(sessionManager.isSessionOpen());
+                    }
+                });
+            }
+            finally
+            {
+                server.Close();
+            }
+        }
+
+        [Fact]
+        public void OpenSessionWithTheServerDownShowsTheErrorAndStaysDisconnected()
+        {
             Ui.Run(() =>
             {
-                // Nothing answers at this address: the login window waits until the user closes it.
                 UpdaterSettings settings = Env.Settings("vsc", "http://127.0.0.1:8942");
                 using (EidasSessionManager eidas = new EidasSessionManager(settings, Env.Strings))
-                using (SessionManager sessionManager = new SessionManager(eidas, Env.Strings))
+                using (MainEidasForm form = new MainEidasForm(Env.Strings, settings, eidas))
                 {
-                    Ui.OnDialog(dialog => false);
-                    UpdaterException_UpdaterError error = Assert.Throws<UpdaterException_UpdaterError>(() => sessionManager.login());
-                    Assert.Equal(Env.Strings.GetString("error.message.loginCancelled"), error.Message);
-                    Assert.False(sessionManager.isSessionOpen());
+                    Reflect.Get<System.Windows.Forms.ToolStripMenuItem>(form, "openSessionToolStripMenuItem").PerformClick();
+                    Assert.Contains(Env.Strings.GetString("error.context.opensession"), Ui.Dialogs.Single());
+                    Assert.EndsWith(Env.Strings.GetString("tooltip.state.Disconnected"), Reflect.Get<System.Windows.Forms.NotifyIcon>(form, "notifyIcon1").Text);
+                    Assert.True(Reflect.Get<System.Windows.Forms.ToolStripMenuItem>(form, "openSessionToolStripMenuItem").Enabled);
                 }
             });
         }

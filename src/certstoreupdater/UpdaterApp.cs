@@ -69,42 +69,35 @@ namespace certstoreupdater
 		/// Own certificates always go to their store; root, CA and other ones only when their
 		/// Register setting is on.
 		/// </summary>
-		public unsafe void registerCerts()
+		public void registerCerts()
 		{
 			checkSettings(m_installSettings);
-			updateStore(pkcs11OwnCerts(), m_installSettings.ownCertificateStore(), true);
-			if (m_cspSettings.getRegisterRootCerts())
-			{
-				updateStore(pkcs11RootCerts(), m_installSettings.rootCertificateStore(), true);
-			}
-			if (m_cspSettings.getRegisterCaCerts())
-			{
-				updateStore(pkcs11CaCerts(), m_installSettings.caCertificateStore(), true);
-			}
-			if (m_cspSettings.getRegisterOthersCerts())
-			{
-				updateStore(pkcs11OtherCerts(), m_installSettings.othersCertificateStore(), true);
-			}
+			updateStores(true);
 			refreshCertStoreCerts(m_installSettings);
 		}
 
 		/// <summary>
 		/// Removes what registerCerts added, by the same settings.
 		/// </summary>
-		public unsafe void unregisterCertsOnly()
+		public void unregisterCertsOnly()
 		{
-			updateStore(pkcs11OwnCerts(), m_installSettings.ownCertificateStore(), false);
+			updateStores(false);
+		}
+
+		private unsafe void updateStores(bool add)
+		{
+			updateStore(pkcs11OwnCerts(), m_installSettings.ownCertificateStore(), add);
 			if (m_cspSettings.getRegisterRootCerts())
 			{
-				updateStore(pkcs11RootCerts(), m_installSettings.rootCertificateStore(), false);
+				updateStore(pkcs11RootCerts(), m_installSettings.rootCertificateStore(), add);
 			}
 			if (m_cspSettings.getRegisterCaCerts())
 			{
-				updateStore(pkcs11CaCerts(), m_installSettings.caCertificateStore(), false);
+				updateStore(pkcs11CaCerts(), m_installSettings.caCertificateStore(), add);
 			}
 			if (m_cspSettings.getRegisterOthersCerts())
 			{
-				updateStore(pkcs11OtherCerts(), m_installSettings.othersCertificateStore(), false);
+				updateStore(pkcs11OtherCerts(), m_installSettings.othersCertificateStore(), add);
 			}
 		}
 

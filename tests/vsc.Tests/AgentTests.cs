@@ -52,70 +52,55 @@ namespace vsc.Tests
         [Fact]
         public void IdentitiesLogsInAuthorizesAndOpensTheSessionThenSignNeedsNoAuthorization()
         {
-            Ui.Run(() =>
+            Ui.RunWithForm((form, settings) =>
             {
-                UpdaterSettings settings = Env.Settings();
-                using (EidasSessionManager eidas = new EidasSessionManager(settings, Env.Strings))
-                using (MainEidasForm form = new MainEidasForm(Env.Strings, settings, eidas))
-                {
-                    while (Env.ServerLog.TryDequeue(out string _)) { }
-                    string identities = ask("identities");
-                    Assert.StartsWith("OK {\"user\": \"VSC Test User\", \"identities\": [{\"label\": \"signature\"", identities);
-                    string[] log = requests();
-                    string discovery = "GET /.well-known/openid-configuration";
-                    Assert.Equal(new[] { discovery, "GET /authorize", "GET /callback", "POST /token", discovery, "GET /authorize", "GET /callback", "POST /token", "GET /signidentities" },
-                        log.Take(9).Select(request => request.Split('?')[0]));
-                    Assert.Contains("scope=ObtainPublicKeyInformations", log[5]);
-                    Assert.True(Reflect.Get<UpdaterApp>(form, "updaterApp").isSessionOpen());
-                    Assert.Contains("VSC Test User", tray(form));
-                    Assert.EndsWith(Env.Strings.GetString("tooltip.state.Connected"), tray(form));
+                while (Env.ServerLog.TryDequeue(out string _)) { }
+                string identities = ask("identities");
+                Assert.StartsWith("OK {\"user\": \"VSC Test User\", \"identities\": [{\"label\": \"signature\"", identities);
+                string[] log = requests();
+                string discovery = "GET /.well-known/openid-configuration";
+                Assert.Equal(new[] { discovery, "GET /authorize", "GET /callback", "POST /token", discovery, "GET /authorize", "GET /callback", "POST /token", "GET /signidentities" },
+                    log.Take(9).Select(request => request.Split('?')[0]));
+                Assert.Contains("scope=ObtainPublicKeyInformations", log[5]);
+                Assert.True(Reflect.Get<UpdaterApp>(form, "updaterApp").isSessionOpen());
+                Assert.Contains("VSC Test User", tray(form));
+                Assert.EndsWith(Env.Strings.GetString("tooltip.state.Connected"), tray(form));
 
-                    Assert.Equal("OK VSC Test User " + LoginTests.Token(Reflect.Get<SessionManager>(form, "m_sessionManager")), ask("authorize Sign"));
-                    Assert.DoesNotContain(requests(), request => request.StartsWith("GET /authorize"));
-                }
+                Assert.Equal("OK VSC Test User " + LoginTests.Token(Reflect.Get<SessionManager>(form, "m_sessionManager")), ask("authorize Sign"));
+                Assert.DoesNotContain(requests(), request => request.StartsWith("GET /authorize"));
             });
         }
 
         [Fact]
         public void ARefusedTokenShowsExpiredAndTheNextRequestLogsInAgain()
         {
-            Ui.Run(() =>
+            Ui.RunWithForm((form, settings) =>
             {
-                UpdaterSettings settings = Env.Settings();
-                using (EidasSessionManager eidas = new EidasSessionManager(settings, Env.Strings))
-                using (MainEidasForm form = new MainEidasForm(Env.Strings, settings, eidas))
-                {
-                    Reflect.Call(form, "openAppSession");
-                    SessionManager sessionManager = Reflect.Get<SessionManager>(form, "m_sessionManager");
-                    // The server forgets the token, as after its restart.
-                    new EidasServices(settings.p11Settings()).logout(LoginTests.Token(sessionManager));
-                    Assert.StartsWith("ERROR ", ask("identities"));
-                    Assert.EndsWith(Env.Strings.GetString("tooltip.state.Expired"), tray(form));
-                    Assert.False(sessionManager.isValidSession());
+                Reflect.Call(form, "openAppSession");
+                SessionManager sessionManager = Reflect.Get<SessionManager>(form, "m_sessionManager");
+                // The server forgets the token, as after its restart.
+                new EidasServices(settings.p11Settings()).logout(LoginTests.Token(sessionManager));
+                Assert.StartsWith("ERROR ", ask("identities"));
+                Assert.EndsWith(Env.Strings.GetString("tooltip.state.Expired"), tray(form));
+                Assert.False(sessionManager.isValidSession());
 
-                    Assert.StartsWith("OK {", ask("identities"));
-                    Assert.True(sessionManager.isValidSession());
-                    Assert.EndsWith(Env.Strings.GetString("tooltip.state.Connected"), tray(form));
-                    Assert.True(Reflect.Get<UpdaterApp>(form, "updaterApp").isSessionOpen());
-                }
+                Assert.StartsWith("OK {", ask("identities"));
+                Assert.True(sessionManager.isValidSession());
+                Assert.EndsWith(Env.Strings.GetString("tooltip.state.Connected"), tray(form));
+                Assert.True(Reflect.Get<UpdaterApp>(form, "updaterApp").isSessionOpen());
             });
         }
 
         [Fact]
         public void AFailedLoginAnswersAnErrorAndLeavesTheSessionClosed()
         {
-            Ui.Run(() =>
+            Ui.RunWithForm((form, settings) =>
             {
-                UpdaterSettings settings = Env.Settings("unknown-client");
-                using (EidasSessionManager eidas = new EidasSessionManager(settings, Env.Strings))
-                using (MainEidasForm form = new MainEidasForm(Env.Strings, settings, eidas))
-                {
-                    Assert.Equal("ERROR Unknown client unknown-client", ask("authorize Sign"));
-                    Assert.False(Reflect.Get<SessionManager>(form, "m_sessionManager").isSessionOpen());
-                    Assert.False(Reflect.Get<UpdaterApp>(form, "updaterApp").isSessionOpen());
-                    Assert.EndsWith(Env.Strings.GetString("tooltip.state.Disconnected"), tray(form));
-                }
-            });
+                Assert.Equal("ERROR Unknown client unknown-client", ask("authorize Sign"));
+                Assert.False(Reflect.Get<SessionManager>(form, "m_sessionManager").isSessionOpen());
+                Assert.False(Reflect.Get<UpdaterApp>(form, "updaterApp").isSessionOpen());
+                Assert.EndsWith(Env.Strings.GetString("tooltip.state.Disconnected"), tray(form));
+            }, "unknown-client");
         }
 
         [Fact]

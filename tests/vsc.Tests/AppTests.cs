@@ -53,21 +53,16 @@ namespace vsc.Tests
         [Fact]
         public void AboutShowsTheVersionAndClosesOnAClick()
         {
-            Ui.Run(() =>
+            Ui.RunWithForm((form, settings) =>
             {
-                UpdaterSettings settings = Env.Settings();
-                using (EidasSessionManager sessionManager = new EidasSessionManager(settings, Env.Strings))
-                using (MainEidasForm form = new MainEidasForm(Env.Strings, settings, sessionManager))
+                Ui.OnDialog(dialog =>
                 {
-                    Ui.OnDialog(dialog =>
-                    {
-                        Reflect.Call(dialog, "pictureBox2_Click", null, System.EventArgs.Empty);
-                        return true;
-                    });
-                    Reflect.Get<ToolStripMenuItem>(form, "acercaDeToolStripMenuItem").PerformClick();
-                    Assert.Contains("Version 2.1.0", Ui.Dialogs.Single());
-                    Assert.True(Reflect.Get<ToolStripMenuItem>(form, "acercaDeToolStripMenuItem").Enabled);
-                }
+                    Reflect.Call(dialog, "pictureBox2_Click", null, System.EventArgs.Empty);
+                    return true;
+                });
+                Reflect.Get<ToolStripMenuItem>(form, "acercaDeToolStripMenuItem").PerformClick();
+                Assert.Contains("Version 2.1.0", Ui.Dialogs.Single());
+                Assert.True(Reflect.Get<ToolStripMenuItem>(form, "acercaDeToolStripMenuItem").Enabled);
             });
         }
     }

@@ -95,18 +95,13 @@ namespace vsc.Tests
         [Fact]
         public void OpenSessionWithTheServerDownShowsTheErrorAndStaysDisconnected()
         {
-            Ui.Run(() =>
+            Ui.RunWithForm((form, settings) =>
             {
-                UpdaterSettings settings = Env.Settings("vsc", "http://127.0.0.1:8942");
-                using (EidasSessionManager eidas = new EidasSessionManager(settings, Env.Strings))
-                using (MainEidasForm form = new MainEidasForm(Env.Strings, settings, eidas))
-                {
-                    Reflect.Get<System.Windows.Forms.ToolStripMenuItem>(form, "openSessionToolStripMenuItem").PerformClick();
-                    Assert.Contains(Env.Strings.GetString("error.context.opensession"), Ui.Dialogs.Single());
-                    Assert.EndsWith(Env.Strings.GetString("tooltip.state.Disconnected"), Reflect.Get<System.Windows.Forms.NotifyIcon>(form, "notifyIcon1").Text);
-                    Assert.True(Reflect.Get<System.Windows.Forms.ToolStripMenuItem>(form, "openSessionToolStripMenuItem").Enabled);
-                }
-            });
+                Reflect.Get<System.Windows.Forms.ToolStripMenuItem>(form, "openSessionToolStripMenuItem").PerformClick();
+                Assert.Contains(Env.Strings.GetString("error.context.opensession"), Ui.Dialogs.Single());
+                Assert.EndsWith(Env.Strings.GetString("tooltip.state.Disconnected"), Reflect.Get<System.Windows.Forms.NotifyIcon>(form, "notifyIcon1").Text);
+                Assert.True(Reflect.Get<System.Windows.Forms.ToolStripMenuItem>(form, "openSessionToolStripMenuItem").Enabled);
+            }, "vsc", "http://127.0.0.1:8942");
         }
 
         [Fact]

@@ -37,51 +37,41 @@ namespace vsc.Tests
         [Fact]
         public void OpenRegistersTheCardsCertificatesByKindAndCloseRemovesThem()
         {
-            Ui.Run(() =>
+            Ui.RunWithForm((form, settings) =>
             {
-                UpdaterSettings settings = Env.Settings();
-                using (EidasSessionManager eidas = new EidasSessionManager(settings, Env.Strings))
-                using (MainEidasForm form = new MainEidasForm(Env.Strings, settings, eidas))
-                {
-                    Reflect.Get<ToolStripMenuItem>(form, "openSessionToolStripMenuItem").PerformClick();
-                    ListView list = Reflect.Get<ListView>(form, "certListView");
-                    // Image indices: 0 own, 1 CA, 2 root, 3 other.
-                    Assert.Equal(new[] { "CN=VSC Test Root CA:2", "CN=VSC Test Issuing CA:1", "CN=VSC Test User:0", "CN=VSC Other Person:3" },
-                        list.Items.Cast<ListViewItem>().Select(item => item.Text + ":" + item.ImageIndex));
-                    Assert.True(inStore("MY", "VSC Test User"));
-                    Assert.True(inStore("CA", "VSC Test Issuing CA"));
-                    Assert.True(inStore("AddressBook", "VSC Other Person"));
-                    Assert.False(inStore("Root", "VSC Test Root CA"));
-                    Assert.True(Reflect.Get<ToolStripMenuItem>(form, "closeSessionToolStripMenuItem").Enabled);
-                    Assert.Empty(Ui.Dialogs.Where(text => !text.StartsWith("Log in|")));
+                Reflect.Get<ToolStripMenuItem>(form, "openSessionToolStripMenuItem").PerformClick();
+                ListView list = Reflect.Get<ListView>(form, "certListView");
+                // Image indices: 0 own, 1 CA, 2 root, 3 other.
+                Assert.Equal(new[] { "CN=VSC Test Root CA:2", "CN=VSC Test Issuing CA:1", "CN=VSC Test User:0", "CN=VSC Other Person:3" },
+                    list.Items.Cast<ListViewItem>().Select(item => item.Text + ":" + item.ImageIndex));
+                Assert.True(inStore("MY", "VSC Test User"));
+                Assert.True(inStore("CA", "VSC Test Issuing CA"));
+                Assert.True(inStore("AddressBook", "VSC Other Person"));
+                Assert.False(inStore("Root", "VSC Test Root CA"));
+                Assert.True(Reflect.Get<ToolStripMenuItem>(form, "closeSessionToolStripMenuItem").Enabled);
+                Assert.Empty(Ui.Dialogs.Where(text => !text.StartsWith("Log in|")));
 
-                    Reflect.Get<ToolStripMenuItem>(form, "closeSessionToolStripMenuItem").PerformClick();
-                    Assert.Empty(list.Items);
-                    Assert.False(Stores.Any(store => inStore(store, "VSC Test User") || inStore(store, "VSC Test Issuing CA") || inStore(store, "VSC Other Person")));
-                    Assert.True(Reflect.Get<ToolStripMenuItem>(form, "openSessionToolStripMenuItem").Enabled);
-                }
+                Reflect.Get<ToolStripMenuItem>(form, "closeSessionToolStripMenuItem").PerformClick();
+                Assert.Empty(list.Items);
+                Assert.False(Stores.Any(store => inStore(store, "VSC Test User") || inStore(store, "VSC Test Issuing CA") || inStore(store, "VSC Other Person")));
+                Assert.True(Reflect.Get<ToolStripMenuItem>(form, "openSessionToolStripMenuItem").Enabled);
             });
         }
 
         [Fact]
         public void ActivatingARowShowsItsCertificate()
         {
-            Ui.Run(() =>
+            Ui.RunWithForm((form, settings) =>
             {
-                UpdaterSettings settings = Env.Settings();
-                using (EidasSessionManager eidas = new EidasSessionManager(settings, Env.Strings))
-                using (MainEidasForm form = new MainEidasForm(Env.Strings, settings, eidas))
-                {
-                    Reflect.Call(form, "openAppSession");
-                    ListView list = Reflect.Get<ListView>(form, "certListView");
-                    ListViewItem row = list.Items.Cast<ListViewItem>().Single(item => item.Text == "CN=VSC Other Person");
-                    Reflect.Get<ToolStripMenuItem>(form, "showMenuItem").PerformClick();
-                    row.Selected = true;
-                    Ui.Dialogs.Clear();
-                    Reflect.Call(form, "certListView_ItemActivate", list, System.EventArgs.Empty);
-                    Assert.Contains("Thumbprint: " + row.Tag, Ui.Dialogs.Single());
-                    Assert.Contains("Subject: CN=VSC Other Person", Ui.Dialogs.Single());
-                }
+                Reflect.Call(form, "openAppSession");
+                ListView list = Reflect.Get<ListView>(form, "certListView");
+                ListViewItem row = list.Items.Cast<ListViewItem>().Single(item => item.Text == "CN=VSC Other Person");
+                Reflect.Get<ToolStripMenuItem>(form, "showMenuItem").PerformClick();
+                row.Selected = true;
+                Ui.Dialogs.Clear();
+                Reflect.Call(form, "certListView_ItemActivate", list, System.EventArgs.Empty);
+                Assert.Contains("Thumbprint: " + row.Tag, Ui.Dialogs.Single());
+                Assert.Contains("Subject: CN=VSC Other Person", Ui.Dialogs.Single());
             });
         }
 

@@ -134,22 +134,17 @@ namespace vsc.Tests
             string savedCsp = File.ReadAllText(Env.CspConfig);
             try
             {
-                Ui.Run(() =>
+                Ui.RunWithForm((form, settings) =>
                 {
-                    UpdaterSettings settings = Env.Settings();
-                    using (EidasSessionManager sessionManager = new EidasSessionManager(settings, Env.Strings))
-                    using (MainEidasForm form = new MainEidasForm(Env.Strings, settings, sessionManager))
+                    Ui.OnDialog(dialog =>
                     {
-                        Ui.OnDialog(dialog =>
-                        {
-                            Reflect.Get<CheckBox>(dialog, "openStartCheckBox").Checked = true;
-                            Reflect.Get<TextBox>(dialog, "proxyHostTextBox").Text = "proxy.example";
-                            Reflect.Get<TextBox>(dialog, "proxyPortTextBox").Text = "3128";
-                            Reflect.Get<Button>(dialog, "okButton").PerformClick();
-                            return true;
-                        });
-                        Reflect.Call(form, "configure");
-                    }
+                        Reflect.Get<CheckBox>(dialog, "openStartCheckBox").Checked = true;
+                        Reflect.Get<TextBox>(dialog, "proxyHostTextBox").Text = "proxy.example";
+                        Reflect.Get<TextBox>(dialog, "proxyPortTextBox").Text = "3128";
+                        Reflect.Get<Button>(dialog, "okButton").PerformClick();
+                        return true;
+                    });
+                    Reflect.Call(form, "configure");
                     Assert.Contains("OpenSessionOnStart=true", File.ReadAllText(Env.CspConfig));
                     string p11 = File.ReadAllText(Path.Combine(Env.ConfigFolder, "p11eidas.cnf"));
                     Assert.Contains("Host=proxy.example", p11);

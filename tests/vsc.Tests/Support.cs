@@ -167,6 +167,22 @@ namespace vsc.Tests
         }
 
         /// <summary>
+        /// Runs the body with the program's main form, made as Module1.main makes it.
+        /// </summary>
+        public static void RunWithForm(Action<certstoreupdater.MainEidasForm, certstoreupdater.UpdaterSettings> body, string clientId = "vsc", string url = Env.ServerUrl)
+        {
+            Run(() =>
+            {
+                certstoreupdater.UpdaterSettings settings = Env.Settings(clientId, url);
+                using (certstoreupdater.EidasSessionManager sessionManager = new certstoreupdater.EidasSessionManager(settings, Env.Strings))
+                using (certstoreupdater.MainEidasForm form = new certstoreupdater.MainEidasForm(Env.Strings, settings, sessionManager))
+                {
+                    body(form, settings);
+                }
+            });
+        }
+
+        /// <summary>
         /// Each dialog that opens is recorded (its text and its controls' texts) and handed to the
         /// handler; when it returns false, it is closed. Without a handler, the browser windows are
         /// left to finish by themselves and other dialogs are closed.

@@ -38,6 +38,25 @@ namespace vsc.Tests
         }
 
         [Fact]
+        public void StartOpensTheSessionWhenOpenSessionOnStartIsSet()
+        {
+            string saved = System.IO.File.ReadAllText(Env.CspConfig);
+            System.IO.File.WriteAllText(Env.CspConfig, saved.Replace("OpenSessionOnStart=false", "OpenSessionOnStart=true"));
+            try
+            {
+                Ui.RunWithForm((form, settings) =>
+                {
+                    Assert.True(Reflect.Get<UpdaterApp>(form, "updaterApp").isSessionOpen());
+                    Assert.False(Reflect.Get<ToolStripMenuItem>(form, "openSessionToolStripMenuItem").Enabled);
+                });
+            }
+            finally
+            {
+                System.IO.File.WriteAllText(Env.CspConfig, saved);
+            }
+        }
+
+        [Fact]
         public void SecondInstanceIsRefusedWithTheRunningError()
         {
             Ui.Run(() =>

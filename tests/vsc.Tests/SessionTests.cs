@@ -55,7 +55,12 @@ namespace vsc.Tests
                 Assert.Empty(list.Items);
                 Assert.False(Stores.Any(store => inStore(store, "VSC Test User") || inStore(store, "VSC Test Issuing CA") || inStore(store, "VSC Other Person")));
                 Assert.True(Reflect.Get<ToolStripMenuItem>(form, "openSessionToolStripMenuItem").Enabled);
+
+                Reflect.Get<ToolStripMenuItem>(form, "openSessionToolStripMenuItem").PerformClick();
+                Assert.Equal(4, list.Items.Count);
+                Assert.True(inStore("MY", "VSC Test User"));
             });
+            Assert.False(inStore("MY", "VSC Test User"));
         }
 
         [Fact]

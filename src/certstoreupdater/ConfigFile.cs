@@ -36,63 +36,69 @@ namespace certstoreupdater
             char[] separator = { '=' };
             Dictionary<string, string> loadedSection = null;
 
-            while ((line = reader.ReadLine()) != null)
+            try
             {
-                // Blank or whitespace-only lines are skipped; this also keeps First() below from
-                // running on an empty sequence.
-                if (string.IsNullOrEmpty(line.Trim()))
+                while ((line = reader.ReadLine()) != null)
                 {
-                    continue;
-                }
-
-                // A line is a comment only when its first non-blank character is '#' or ';'; a ';'
-                // later in a line stays part of the value.
-                if (Array.IndexOf(LineComments, line.Trim().First().ToString()) != -1)
-                {
-                    continue;
-                }
-
-                // Any line holding '[' is taken as a section header, even when the '[' sits inside
-                // a value.
-                int startIndex = line.IndexOf("[");
-                if (startIndex != -1)
-                {
-                    int endIndex = line.IndexOf("]", startIndex);
-                    // With no ']' after '[', endIndex is -1 and Substring throws.
-                    string sectionName = line.Substring(startIndex + 1, endIndex - startIndex - 1);
-
-                    loadedSection = new Dictionary<string, string>();
-                    // A section name seen twice throws, because Dictionary.Add rejects duplicate
-                    // keys.
-                    loadedData.Add(sectionName, loadedSection);
-                }
-                else
-                {
-                    // RemoveEmptyEntries drops empty pieces, so "a==b" yields "a" and "b" and
-                    // reads back as "a=b", and "=x" yields a key of "x".
-                    string[] parts = line.Split(separator, StringSplitOptions.RemoveEmptyEntries);
-                    int partsSize = parts.Length;
-
-                    if (partsSize > 0)
+                    // Blank or whitespace-only lines are skipped; this also keeps First() below from
+                    // running on an empty sequence.
+                    if (string.IsNullOrEmpty(line.Trim()))
                     {
-                        string value = "";
-                        if (partsSize >= 2)
+                        continue;
+                    }
+
+                    // A line is a comment only when its first non-blank character is '#' or ';'; a ';'
+                    // later in a line stays part of the value.
+                    if (Array.IndexOf(LineComments, line.Trim().First().ToString()) != -1)
+                    {
+                        continue;
+                    }
+
+                    // A line is a section header only when its first non-blank character is '['; a
+                    // '[' later in a line stays part of the key or value.
+                    int startIndex = line.IndexOf("[");
+                    if (startIndex != -1 && line.Trim().First() == '[')
+                    {
+                        int endIndex = line.IndexOf("]", startIndex);
+                        // With no ']' after '[', endIndex is -1 and Substring throws.
+                        string sectionName = line.Substring(startIndex + 1, endIndex - startIndex - 1);
+
+                        loadedSection = new Dictionary<string, string>();
+                        // A section name seen twice throws, because Dictionary.Add rejects duplicate
+                        // keys.
+                        loadedData.Add(sectionName, loadedSection);
+                    }
+                    else
+                    {
+                        // Empty pieces are kept, so "a==b" reads back as key "a" and value "=b", and
+                        // "p=abc=" as value "abc=".
+                        string[] parts = line.Split(separator, StringSplitOptions.None);
+                        int partsSize = parts.Length;
+
+                        if (partsSize > 0)
                         {
-                            value = parts[1];
+                            string value = "";
+                            if (partsSize >= 2)
+                            {
+                                value = parts[1];
+                            }
+                            // Splitting on every '=' cuts values that contain '='; this loop rejoins
+                            // them, so "url=a=b" gives key "url" and value "a=b".
+                            for (int i = 2; i < partsSize; i++)
+                            {
+                                value += "=" + parts[i];
+                            }
+                            // A key before any section header fails because loadedSection is still
+                            // null, and a repeated key in one section throws.
+                            loadedSection.Add(parts[0], value);
                         }
-                        // Splitting on every '=' cuts values that contain '='; this loop rejoins
-                        // them, so "url=a=b" gives key "url" and value "a=b".
-                        for (int i = 2; i < partsSize; i++)
-                        {
-                            value += "=" + parts[i];
-                        }
-                        // A key before any section header fails because loadedSection is still
-                        // null, and a repeated key in one section throws.
-                        loadedSection.Add(parts[0], value);
                     }
                 }
             }
-            reader.Close();
+            finally
+            {
+                reader.Close();
+            }
 
             // The new data replaces the old set only after the whole file has been read, so a
             // failed read leaves the earlier data in place.

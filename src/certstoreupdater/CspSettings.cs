@@ -84,6 +84,8 @@ namespace certstoreupdater
             loadAppSetting("Certificate Registration", "RegisterOthersCertificates", ref m_registerOthersCerts, ref m_registerOthersCertsEmpty);
             loadAppSetting("Virtual Card Session", "OpenSessionOnStart", ref m_openSessionOnStart, ref m_openSessionOnStartEmpty);
             loadAppSetting("Virtual Card Session", "RunApplicationOnSystemStartup", ref m_runOnWindowsStartup, ref m_runOnWindowsStartupEmpty);
+            m_pwdChangeEnabled = loadAppSetting("Virtual Card Password Algorithm", "PasswordChangeEnabled");
+            m_pwdAlgorithm = loadAppSetting("Virtual Card Password Algorithm", "PasswordAlgorithm", null);
             // Loading counts as a clean state, so a load followed by a save writes nothing.
             m_operationChanged = false;
         }

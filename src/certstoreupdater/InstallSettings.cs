@@ -90,10 +90,12 @@ namespace certstoreupdater
                 shell = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(MY_SOFTWARE_PATH);
                 if (shell != null)
                 {
-                    // The cast throws when "Language" is missing or not a DWORD, because GetValue
-                    // then returns null or another type.
-                    int valueInt = (int)shell.GetValue("Language");
-                    return valueInt;
+                    // GetValue returns null or another type when "Language" is missing or not a
+                    // DWORD, and then 0 is returned.
+                    if (shell.GetValue("Language") is int valueInt)
+                    {
+                        return valueInt;
+                    }
                 }
             }
             finally 
@@ -103,7 +105,7 @@ namespace certstoreupdater
                     shell.Close(); 
                 }
             }
-            // 0 is returned only when the key itself does not exist.
+            // 0 is returned when the key or its "Language" DWORD does not exist.
             return 0;
         }
 
@@ -119,9 +121,8 @@ namespace certstoreupdater
                 {
                     installPath = (string)regShell.GetValue("InstallPath");
                     regShell.Close();
-                    // installPath is null when the "InstallPath" value is missing, and EndsWith
-                    // then throws.
-                    if (!installPath.EndsWith("/") && !installPath.EndsWith("\\"))
+                    // installPath stays null when the "InstallPath" value is missing.
+                    if (installPath != null && !installPath.EndsWith("/") && !installPath.EndsWith("\\"))
                     {
                         // A separator is appended so callers can concatenate file names, e.g.
                         // "C:\App" becomes "C:\App\".

@@ -46,15 +46,17 @@ namespace certstoreupdater
         /// </summary>
         protected override bool configure() 
         {
-            SettingsEidasForm settingsEidasForm = new SettingsEidasForm(m_updaterSettings, m_stringResources);
-            disableCtxMenuButtons();
-            if (settingsEidasForm.ShowDialog() == DialogResult.OK)
+            using (SettingsEidasForm settingsEidasForm = new SettingsEidasForm(m_updaterSettings, m_stringResources))
             {
-                m_updaterSettings.save();
-                updateCtxMenuButtons();
+                disableCtxMenuButtons();
+                if (settingsEidasForm.ShowDialog() == DialogResult.OK)
+                {
+                    m_updaterSettings.save();
+                    updateCtxMenuButtons();
+                    return false;
+                }
                 return false;
             }
-            return false;
         }
 
         protected override String getConnectedNotificationText() 

@@ -105,11 +105,11 @@ namespace certstoreupdater
 
         private void proxyPortValidation(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            double portNumber;
+            ushort portNumber;
             // The port is checked only when a host is entered; an empty host clears any earlier
             // error. Selecting the text lets the user retype it. The event is never cancelled, so
             // focus can still leave the box.
-            if (!String.IsNullOrEmpty(proxyHostTextBox.Text) && !double.TryParse(proxyPortTextBox.Text, out portNumber))
+            if (!String.IsNullOrEmpty(proxyHostTextBox.Text) && !ushort.TryParse(proxyPortTextBox.Text, out portNumber))
             {
                 proxyPortTextBox.Select(0, proxyPortTextBox.Text.Length);
                 errorProvider.SetError(proxyPortTextBox, m_stringResources.GetString("error.message.invalidProxyPort"));

@@ -18,11 +18,12 @@ namespace vsc.Tests
         public void ConfigFileReadsSectionsSkipsCommentsAndKeepsEqualsInValues()
         {
             string path = Path.GetTempFileName();
-            File.WriteAllText(path, "# comment\n[Server]\n  ; another\nUrl=http://h/a?b=c\n\nEmpty=\n[Proxy]\nHost=p\n");
+            File.WriteAllText(path, "# comment\n[Server]\n  ; another\nUrl=http://h/a?b=c\n\nEmpty=\n[Proxy]\nHost=p\nPassword=a==b=\n");
             using (ConfigFile file = new ConfigFile(path))
             {
                 file.load();
                 Assert.Equal("http://h/a?b=c", file.getVariable("Server", "Url"));
+                Assert.Equal("a==b=", file.getVariable("Proxy", "Password"));
                 Assert.True(file.existVariable("Server", "Empty"));
                 Assert.Equal("", file.getVariable("Server", "Empty"));
                 Assert.False(file.existVariable("Server", "Host"));
@@ -70,6 +71,17 @@ namespace vsc.Tests
             Assert.True(settings.getOperationChanged());
             settings.saveAppSettings();
             Assert.Contains("RegisterRootCertificates=false", File.ReadAllText(path));
+        }
+
+        [Fact]
+        public void CspSettingsReadsThePasswordChangeSettings()
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, "[Virtual Card Password Algorithm]\nPasswordChangeEnabled=true\nPasswordAlgorithm=SHA256\n");
+            CspSettings settings = new CspSettings(path);
+            settings.loadAppSettings();
+            Assert.True(settings.isPasswordChangeEnabled());
+            Assert.Equal("SHA256", settings.getPasswordAlgId());
         }
 
         [Fact]
@@ -125,6 +137,29 @@ namespace vsc.Tests
             finally
             {
                 Registry.SetValue(InstallKey, "ConfigPath", configPath);
+            }
+        }
+
+        [Fact]
+        public void MissingInstallPathWritesNoRunEntry()
+        {
+            Env.Ensure();
+            string saved = File.ReadAllText(Env.CspConfig);
+            string installPath = (string)Registry.GetValue(InstallKey, "InstallPath", null);
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Alvalin eIDAS Virtual Smart Card", true))
+            {
+                key.DeleteValue("InstallPath");
+            }
+            try
+            {
+                File.WriteAllText(Env.CspConfig, saved.Replace("RunApplicationOnSystemStartup=false", "RunApplicationOnSystemStartup=true"));
+                Assert.Null(Env.Settings().installSettings().getInstallPath());
+                Assert.Null(runEntry());
+            }
+            finally
+            {
+                Registry.SetValue(InstallKey, "InstallPath", installPath);
+                File.WriteAllText(Env.CspConfig, saved);
             }
         }
 

@@ -57,7 +57,7 @@ namespace certstoreupdater
                     // A line is a section header only when its first non-blank character is '['; a
                     // '[' later in a line stays part of the key or value.
                     int startIndex = line.IndexOf("[");
-                    if (startIndex != -1 && line.Trim().First() == '[')
+                    if (line.Trim().First() == '[')
                     {
                         int endIndex = line.IndexOf("]", startIndex);
                         // With no ']' after '[', endIndex is -1 and Substring throws.

@@ -41,7 +41,7 @@ internal class Module1
     /// <summary>
     /// Destroys a PKCS#11 configuration: frees its texts, not the struct itself.
     /// </summary>
-    internal static unsafe void bod(pkcs11.certstoreupdater.Pkcs11ConfigEidas* config)
+    internal static unsafe void destroyPkcs11Config(pkcs11.certstoreupdater.Pkcs11ConfigEidas* config)
     {
         certstoreupdater.NativeBuffer* fields = (certstoreupdater.NativeBuffer*)config;
         for (int i = 0; i < pkcs11.certstoreupdater.Pkcs11ConfigEidas.FieldCount; i++)
@@ -53,7 +53,7 @@ internal class Module1
     /// <summary>
     /// Copy constructor: fills target with copies of source's texts and returns target.
     /// </summary>
-    internal static unsafe pkcs11.certstoreupdater.Pkcs11ConfigEidas* cjz(pkcs11.certstoreupdater.Pkcs11ConfigEidas* target, pkcs11.certstoreupdater.Pkcs11ConfigEidas* source)
+    internal static unsafe pkcs11.certstoreupdater.Pkcs11ConfigEidas* copyPkcs11Config(pkcs11.certstoreupdater.Pkcs11ConfigEidas* target, pkcs11.certstoreupdater.Pkcs11ConfigEidas* source)
     {
         certstoreupdater.NativeBuffer* to = (certstoreupdater.NativeBuffer*)target;
         certstoreupdater.NativeBuffer* from = (certstoreupdater.NativeBuffer*)source;
@@ -68,7 +68,7 @@ internal class Module1
     /// <summary>
     /// Saves a PKCS#11 configuration into its file; other keys of the file stay.
     /// </summary>
-    internal static unsafe void cka(pkcs11.certstoreupdater.Pkcs11ConfigEidas* config)
+    internal static unsafe void savePkcs11Config(pkcs11.certstoreupdater.Pkcs11ConfigEidas* config)
     {
         certstoreupdater.NativeBuffer* fields = (certstoreupdater.NativeBuffer*)config;
         string path = Native.GetString(&config->path);
@@ -90,7 +90,7 @@ internal class Module1
     /// <summary>
     /// Destroys a user record: frees its texts, not the struct itself.
     /// </summary>
-    internal static unsafe void boe(device.clnt.UserInfo* userInfo)
+    internal static unsafe void destroyUserInfo(device.clnt.UserInfo* userInfo)
     {
         Native.FreeBuffer(&userInfo->user);
         Native.FreeBuffer(&userInfo->token);

@@ -58,7 +58,7 @@ internal partial class UserInfoHandle : IDisposable
             if (current != null)
             {
                 // Cleanup runs before the memory is released.
-                Module1.boe(current);
+                Module1.destroyUserInfo(current);
                 Module1.delete((void*)current);
             }
             m_ptr = ptr;

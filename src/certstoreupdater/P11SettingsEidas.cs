@@ -32,7 +32,7 @@ namespace certstoreupdater {
                 }
             }
             catch {
-                Module1.bod( config );
+                Module1.destroyPkcs11Config( config );
                 Module1.delete( (void*) config );
                 throw;
             }
@@ -60,7 +60,7 @@ namespace certstoreupdater {
         /// </summary>
         public unsafe void save() {
 			if ( m_changesPendding ) {
-				Module1.cka( this.m_p11Config.op_MemberSelection() );
+				Module1.savePkcs11Config( this.m_p11Config.op_MemberSelection() );
 				m_changesPendding = false;
 			}
         }
@@ -74,7 +74,7 @@ namespace certstoreupdater {
 			try {
 				if ( memory != null ) {
 					pkcs11.certstoreupdater.Pkcs11ConfigEidas* source = other.m_p11Config.GetRef();
-					copied = Module1.cjz( memory, source );
+					copied = Module1.copyPkcs11Config( memory, source );
 				}
 				constructed = true;
 			}

@@ -46,7 +46,7 @@ namespace certstoreupdater
             }
             catch
             {
-                Module1.boe(userInfo);
+                Module1.destroyUserInfo(userInfo);
                 Module1.delete(userInfo);
                 throw;
             }

@@ -5,7 +5,7 @@ namespace device.clnt
 {
     /// <summary>
     /// The signed-in user: name and access token, expiry (UTC ticks) and the valid flag.
-    /// Module1.boe frees the texts.
+    /// Module1.destroyUserInfo frees the texts.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
     public struct UserInfo

@@ -5,8 +5,8 @@ namespace pkcs11.certstoreupdater
 {
     /// <summary>
     /// The PKCS#11 configuration (p11eidas.cnf): the file's path, [Server] Url, ClientId,
-    /// RedirectUri and [Proxy] Host, Port, User, Password. Module1.cjz copies it, cka saves it,
-    /// bod destroys it.
+    /// RedirectUri and [Proxy] Host, Port, User, Password. Module1.copyPkcs11Config copies it,
+    /// savePkcs11Config saves it, destroyPkcs11Config destroys it.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
     public struct Pkcs11ConfigEidas

@@ -24,11 +24,11 @@ internal partial class Pkcs11ConfigHandle : IDisposable
     {
         if (disposing)
         {
-            ckw();
+            ReleaseOnDispose();
         }
         else
         {
-            ckx();
+            ReleaseOnFinalize();
         }
     }
 
@@ -63,12 +63,12 @@ internal partial class Pkcs11ConfigHandle : IDisposable
         }
     }
 
-    private unsafe void ckw()
+    private unsafe void ReleaseOnDispose()
     {
         Reset(null);
     }
 
-    private unsafe void ckx()
+    private unsafe void ReleaseOnFinalize()
     {
         Reset(null);
     }

@@ -14,11 +14,11 @@ internal partial class UserInfoHandle : IDisposable
     {
         if (disposing)
         {
-            clb();
+            ReleaseOnDispose();
         }
         else
         {
-            clc();
+            ReleaseOnFinalize();
         }
     }
 
@@ -65,12 +65,12 @@ internal partial class UserInfoHandle : IDisposable
         }
     }
 
-    private unsafe void clb()
+    private unsafe void ReleaseOnDispose()
     {
         Reset(null);
     }
 
-    private unsafe void clc()
+    private unsafe void ReleaseOnFinalize()
     {
         Reset(null);
     }

@@ -254,9 +254,9 @@ namespace certstoreupdater
         /// finally block.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
-		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
-			if (A_0)
+			if (disposing)
 			{
                 try
                 {

@@ -296,9 +296,9 @@ namespace certstoreupdater
 				m_app.m_sessionManager.logout();
             }
 
-			protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+			protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 			{
-				if (A_0)
+				if (disposing)
 				{
 					ReleaseOnDispose();
 				}
@@ -326,9 +326,9 @@ namespace certstoreupdater
 		/// the finalizer path only resets the library.
 		/// </summary>
 		[HandleProcessCorruptedStateExceptions]
-		protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+		protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
-			if (A_0)
+			if (disposing)
 			{
 				try
 				{

@@ -8,7 +8,7 @@ unsafe internal partial class CertStoreListHandle: IDisposable
     /// Returns the raw pointer without giving up ownership; it becomes invalid once the handle
     /// releases it.
     /// </summary>
-    public std.ce* GetRef()
+    public std.CertList* GetRef()
     {
         return this.m_ptr;
     }
@@ -33,16 +33,16 @@ unsafe internal partial class CertStoreListHandle: IDisposable
     /// <summary>
     /// The handle takes ownership of ptr, and dispose or finalization releases it.
     /// </summary>
-    public CertStoreListHandle(std.ce* ptr)
+    public CertStoreListHandle(std.CertList* ptr)
     {
         m_ptr = ptr;
     }
 
-    private std.ce* m_ptr;
+    private std.CertList* m_ptr;
 
     private void ReleaseOnDispose()
     {
-        std.ce* ptr = m_ptr;
+        std.CertList* ptr = m_ptr;
         m_ptr = null;
         if (ptr != null)
         {

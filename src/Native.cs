@@ -10,16 +10,10 @@ using pkcs11.certstoreupdater;
 namespace std
 {
     /// <summary>
-    /// A certificate list: the GCHandle of a List&lt;X509Certificate2&gt;. ce and fl share this layout.
+    /// A certificate list: the GCHandle of a List&lt;X509Certificate2&gt;.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
-    public struct ce
-    {
-        public IntPtr list;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    public struct fl
+    public struct CertList
     {
         public IntPtr list;
     }
@@ -116,28 +110,28 @@ unsafe internal static class Native
 
     // Certificate lists
 
-    public static List<X509Certificate2> Certs(std.ce* list)
+    public static List<X509Certificate2> Certs(std.CertList* list)
     {
         return Target<List<X509Certificate2>>(list->list);
     }
 
-    public static std.ce* CreateCertList()
+    public static std.CertList* CreateCertList()
     {
-        std.ce* list = (std.ce*)Module1.@new((ulong)sizeof(std.ce));
+        std.CertList* list = (std.CertList*)Module1.@new((ulong)sizeof(std.CertList));
         list->list = NewHandle(new List<X509Certificate2>());
         return list;
     }
 
-    public static void ClearCertList(std.fl* list)
+    public static void ClearCertList(std.CertList* list)
     {
-        List<X509Certificate2> certs = Certs((std.ce*)list);
+        List<X509Certificate2> certs = Certs(list);
         if (certs != null)
         {
             certs.Clear();
         }
     }
 
-    public static void DestroyCertList(std.ce* list)
+    public static void DestroyCertList(std.CertList* list)
     {
         FreeHandle(ref list->list);
     }
@@ -154,10 +148,10 @@ unsafe internal static class Native
 
     public static void ClearCertListPackage(CertListPackage* package)
     {
-        ClearCertList((std.fl*)&package->root);
-        ClearCertList((std.fl*)&package->ca);
-        ClearCertList((std.fl*)&package->own);
-        ClearCertList((std.fl*)&package->other);
+        ClearCertList(&package->root);
+        ClearCertList(&package->ca);
+        ClearCertList(&package->own);
+        ClearCertList(&package->other);
     }
 
     public static void DestroyCertListPackage(CertListPackage* package)

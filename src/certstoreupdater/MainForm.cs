@@ -216,7 +216,7 @@ namespace certstoreupdater
         /// Adds a row per certificate: subject, expiration, the image of its kind, and its
         /// thumbprint in Tag.
         /// </summary>
-        private unsafe void refreshCertListView(ListView listView, std.ce* certs, CertVisualStatus status)
+        private unsafe void refreshCertListView(ListView listView, std.CertList* certs, CertVisualStatus status)
         {
             foreach (System.Security.Cryptography.X509Certificates.X509Certificate2 cert in Native.Certs(certs))
             {
@@ -230,7 +230,7 @@ namespace certstoreupdater
         /// <summary>
         /// Shows the certificate whose thumbprint is keyId; false when the list has none.
         /// </summary>
-        private unsafe bool processSelectedCert(NativeBuffer* keyId, std.ce* certs)
+        private unsafe bool processSelectedCert(NativeBuffer* keyId, std.CertList* certs)
         {
             string thumbprint = MarshalString.convert(keyId);
             foreach (System.Security.Cryptography.X509Certificates.X509Certificate2 cert in Native.Certs(certs))

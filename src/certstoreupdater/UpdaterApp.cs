@@ -101,7 +101,7 @@ namespace certstoreupdater
 			}
 		}
 
-		private unsafe void updateStore(std.ce* certs, string storeName, bool add)
+		private unsafe void updateStore(std.CertList* certs, string storeName, bool add)
 		{
 			using (X509Store store = openStore(storeName, OpenFlags.ReadWrite))
 			{
@@ -176,17 +176,17 @@ namespace certstoreupdater
 			}
 		}
 
-		public unsafe std.ce* pkcs11CaCerts()
+		public unsafe std.CertList* pkcs11CaCerts()
 		{
 			return &p11Certs.GetRef()->ca;
 		}
 
-		public unsafe std.ce* pkcs11OwnCerts()
+		public unsafe std.CertList* pkcs11OwnCerts()
 		{
 			return &p11Certs.GetRef()->own;
 		}
 
-		public unsafe std.ce* pkcs11OtherCerts()
+		public unsafe std.CertList* pkcs11OtherCerts()
 		{
 			return &p11Certs.GetRef()->other;
 		}
@@ -204,9 +204,9 @@ namespace certstoreupdater
 		{
 			m_p11Lib.Reset(null);
 		}
-		public unsafe std.ce* pkcs11RootCerts()
+		public unsafe std.CertList* pkcs11RootCerts()
 		{
-			return (std.ce*)p11Certs.GetRef();
+			return (std.CertList*)p11Certs.GetRef();
 		}
 		public ResourceManager resourceManager()
 		{
@@ -231,7 +231,7 @@ namespace certstoreupdater
             // The package list from the card is cleared before the store list.
             Native.ClearCertListPackage(p11Certs.GetRef());
 
-            Native.ClearCertList((std.fl*)certStoreCertList.GetRef());
+            Native.ClearCertList(certStoreCertList.GetRef());
         }
 
 

@@ -46,7 +46,7 @@ namespace pkcs11.certstoreupdater
                     {
                         List<IObjectAttribute> values = session.GetAttributeValue(handle, new List<CKA> { CKA.CKA_VALUE, CKA.CKA_ID });
                         X509Certificate2 cert = new X509Certificate2(values[0].GetValueAsByteArray());
-                        std.ce* list;
+                        std.CertList* list;
                         if (hasKey(session, values[1].GetValueAsByteArray()))
                         {
                             list = &package->own;

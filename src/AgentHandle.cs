@@ -18,14 +18,13 @@ unsafe internal partial class AgentHandle: IDisposable
     /// </summary>
     public void Reset(AgentHelper* ptr)
     {
-        AgentHelper* ptr2 = m_ptr;
-        if (ptr != ptr2)
+        AgentHelper* current = m_ptr;
+        if (ptr != current)
         {
-            if (ptr2 != null)
+            if (current != null)
             {
-                AgentHelper* value = ptr2;
-                Native.DestroyAgentHelper(value);
-                Native.delete(value);
+                Native.DestroyAgentHelper(current);
+                Native.delete(current);
             }
             m_ptr = ptr;
         }

@@ -48,14 +48,13 @@ unsafe internal partial class Pkcs11CertListHandle: IDisposable
     /// </summary>
     public void Reset(CertListPackage* ptr)
     {
-        CertListPackage* value = m_ptr;
-        if (ptr != value)
+        CertListPackage* current = m_ptr;
+        if (ptr != current)
         {
-            if (value != null)
+            if (current != null)
             {
-                CertListPackage* value2 = value;
-                Native.DestroyCertListPackage(value2);
-                Native.delete(value2);
+                Native.DestroyCertListPackage(current);
+                Native.delete(current);
             }
             m_ptr = ptr;
         }

@@ -57,7 +57,7 @@ internal partial class Pkcs11ConfigHandle : IDisposable
                 // Runs the object's cleanup before its memory is freed; the memory is not freed on
                 // its own.
                 Module1.destroyPkcs11Config(current);
-                Module1.delete((void*)current);
+                Module1.delete(current);
             }
             m_ptr = ptr;
         }

@@ -17,14 +17,13 @@ unsafe internal partial class Pkcs11LibraryHandle: IDisposable
     /// </summary>
     public void Reset(Pkcs11Helper* ptr)
     {
-        Pkcs11Helper* ptr2 = m_ptr;
-        if (ptr != ptr2)
+        Pkcs11Helper* current = m_ptr;
+        if (ptr != current)
         {
-            if (ptr2 != null)
+            if (current != null)
             {
-                Pkcs11Helper* value = ptr2;
-                Native.DestroyPkcs11Helper(value);
-                Native.delete(value);
+                Native.DestroyPkcs11Helper(current);
+                Native.delete(current);
             }
             m_ptr = ptr;
         }

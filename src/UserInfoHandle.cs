@@ -59,7 +59,7 @@ internal partial class UserInfoHandle : IDisposable
             {
                 // Cleanup runs before the memory is released.
                 Module1.destroyUserInfo(current);
-                Module1.delete((void*)current);
+                Module1.delete(current);
             }
             m_ptr = ptr;
         }

@@ -268,7 +268,7 @@ namespace certstoreupdater
                     }
                     finally
                     {
-                        ((IDisposable)this.m_agentHelper).Dispose();
+                        this.m_agentHelper.Dispose();
                     }
                 }
             }
@@ -440,10 +440,9 @@ namespace certstoreupdater
         private void releaseResources() 
         {
             closeAppSession();
-            IContainer container = this.components;
-            if (container != null)
+            if (this.components != null)
             {
-                container.Dispose();
+                this.components.Dispose();
             }
         }
 
@@ -524,11 +523,10 @@ namespace certstoreupdater
         private void configurationToolStripMenuItem_Click(object sender, EventArgs e)
         {                
             // A true result means the new settings need a reconnect. The session is restarted only
-            // if one was open, and the local copy guards against a null updaterApp.
+            // if one was open.
             if (configure() == true)
             {
-                UpdaterApp updaterApp2 = updaterApp;
-                if (updaterApp2 != null && updaterApp2.isSessionOpen())
+                if (updaterApp != null && updaterApp.isSessionOpen())
                 {
                     closeAppSession();
                     openAppSession();

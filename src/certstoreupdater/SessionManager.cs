@@ -264,7 +264,7 @@ namespace certstoreupdater
                 }
                 finally
                 {
-                    ((IDisposable)m_userInfo).Dispose();
+                    m_userInfo.Dispose();
                 }
 			}
 		}

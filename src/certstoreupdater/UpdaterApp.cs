@@ -338,17 +338,17 @@ namespace certstoreupdater
 				{
 					try
 					{
-						((IDisposable)m_p11Lib).Dispose();
+						m_p11Lib.Dispose();
 					}
 					finally
 					{
 						try
 						{
-							((IDisposable)certStoreCertList).Dispose();
+							certStoreCertList.Dispose();
 						}
 						finally
 						{
-							((IDisposable)p11Certs).Dispose();
+							p11Certs.Dispose();
 						}
 					}
 				}

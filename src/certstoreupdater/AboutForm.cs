@@ -28,10 +28,9 @@ namespace certstoreupdater
 
 		private void DisposeComponents()
 		{
-			System.ComponentModel.Container container = components;
-			if (container != null)
+			if (components != null)
 			{
-				((IDisposable)container).Dispose();
+				components.Dispose();
 			}
 		}
 
@@ -45,29 +44,22 @@ namespace certstoreupdater
 			versionTextBox = new TextBox();
 			((System.ComponentModel.ISupportInitialize)pictureBox).BeginInit();
 			SuspendLayout();
-			Point point2 = new Point(0, 0);
-			pictureBox.Location = point2;
+			pictureBox.Location = new Point(0, 0);
 			pictureBox.Name = "pictureBox";
-			Size size2 = new Size(image.Width, image.Height);
-			pictureBox.Size = size2;
+			pictureBox.Size = new Size(image.Width, image.Height);
 			pictureBox.TabIndex = 0;
 			pictureBox.TabStop = false;
 			pictureBox.Click += pictureBox2_Click;
-			Color controlDark = SystemColors.ControlDark;
-			versionTextBox.BackColor = controlDark;
+			versionTextBox.BackColor = SystemColors.ControlDark;
 			versionTextBox.BorderStyle = BorderStyle.None;
-			Point point = new Point(5, image.Height);
-			versionTextBox.Location = point;
+			versionTextBox.Location = new Point(5, image.Height);
 			versionTextBox.Name = "versionTextBox";
 			versionTextBox.ReadOnly = true;
-			Size size = new Size(463, 13);
-			versionTextBox.Size = size;
+			versionTextBox.Size = new Size(463, 13);
 			versionTextBox.TabIndex = 1;
 			versionTextBox.TabStop = false;
-			Color controlDark2 = SystemColors.ControlDark;
-			base.BackColor = controlDark2;
-			Size size3 = new Size(image.Width, image.Height + 13);
-			ClientSize = size3;
+			base.BackColor = SystemColors.ControlDark;
+			ClientSize = new Size(image.Width, image.Height + 13);
 			Controls.Add(versionTextBox);
 			Controls.Add(pictureBox);
 			FormBorderStyle = FormBorderStyle.None;

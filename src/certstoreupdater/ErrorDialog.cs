@@ -38,10 +38,9 @@ namespace certstoreupdater
 		/// </summary>
 		public void show(ErrorContext.Value context, string error)
 		{
-			string text = null;
 			if (Environment.OSVersion.Version.Major >= 6)
 			{
-				showTaskDialog(context, error, text);
+				showTaskDialog(context, error, null);
 				return;
 			}
 			showMessageBox(context, error);
@@ -123,7 +122,7 @@ namespace certstoreupdater
                 // The activation context is released even if the dialog call throws.
                 if (((activationContextScope != null)))
                 {
-                    ((IDisposable)activationContextScope).Dispose();
+                    activationContextScope.Dispose();
                 }
             }
         }

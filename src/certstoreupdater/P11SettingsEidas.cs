@@ -33,7 +33,7 @@ namespace certstoreupdater {
             }
             catch {
                 Module1.destroyPkcs11Config( config );
-                Module1.delete( (void*) config );
+                Module1.delete( config );
                 throw;
             }
             this.m_p11Config.Reset( config );
@@ -82,7 +82,7 @@ namespace certstoreupdater {
 				// The memory is freed only when something threw before the copy finished; on
 				// success the handle below takes ownership of it.
 				if ( !constructed ) {
-					Module1.delete( (void*) memory );
+					Module1.delete( memory );
 				}
 			}
 			// Reset frees the configuration held before, so any pointer obtained earlier from

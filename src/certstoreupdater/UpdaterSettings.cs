@@ -132,7 +132,6 @@ namespace certstoreupdater
         private void addRunOnWindowsStartup() 
         {
             Microsoft.Win32.RegistryKey regShell = null;
-            Microsoft.Win32.RegistryKey localMachine = Microsoft.Win32.Registry.LocalMachine;
             string installPath = m_installSettings.getInstallPath();
             // With no install path, no startup entry is written, and no error is raised.
             if (!string.IsNullOrEmpty(installPath)) 

@@ -67,8 +67,8 @@ class App
     {
         // The handler is static, so it builds its own ResourceManager. ExitThread then ends the
         // message loop on this thread.
-        ResourceManager m_stringResources =	new ResourceManager("certstoreupdater.certstoreupdater.strings", System.Reflection.Assembly.GetExecutingAssembly());
-        ErrorDialog errorDialog = new ErrorDialog(System.IntPtr.Zero, m_stringResources);
+        ResourceManager stringResources =	new ResourceManager("certstoreupdater.certstoreupdater.strings", System.Reflection.Assembly.GetExecutingAssembly());
+        ErrorDialog errorDialog = new ErrorDialog(System.IntPtr.Zero, stringResources);
         ErrorContext.Value errorContext = new ErrorContext.Value("error.context.openapplication");
         errorDialog.show(errorContext, e.Exception);
         Application.ExitThread();
@@ -76,11 +76,11 @@ class App
 
     public static void OnUnhandled(object sender, UnhandledExceptionEventArgs eventArgs) 
     {
-        ResourceManager m_stringResources = new ResourceManager("certstoreupdater.certstoreupdater.strings", System.Reflection.Assembly.GetExecutingAssembly());
+        ResourceManager stringResources = new ResourceManager("certstoreupdater.certstoreupdater.strings", System.Reflection.Assembly.GetExecutingAssembly());
 
         // ExceptionObject need not be an Exception, in which case null is passed to the dialog.
         Exception exception = eventArgs.ExceptionObject as Exception;
-        ErrorDialog errorDialog = new ErrorDialog(System.IntPtr.Zero, m_stringResources);
+        ErrorDialog errorDialog = new ErrorDialog(System.IntPtr.Zero, stringResources);
         errorDialog.show(new ErrorContext.Value("error.context.openapplication"), exception);
         Application.Exit();
     }

@@ -98,7 +98,7 @@ namespace certstoreupdater
                 taskDialogConfiguration.nDefaultButton = NativeCalls.IDCLOSE;
                 taskDialogConfiguration.cRadioButtons = 0;
                 taskDialogConfiguration.pRadioButtons = IntPtr.Zero;
-                taskDialogConfiguration.nDefaultRadioButton = 8;
+                taskDialogConfiguration.nDefaultRadioButton = NativeCalls.IDCLOSE;
                 taskDialogConfiguration.pszVerificationText = null;
                 taskDialogConfiguration.pszExpandedInformation = details;
                 taskDialogConfiguration.pszExpandedControlText = m_stringResources.GetString(ResourceExpandedControl);

@@ -166,6 +166,7 @@ namespace vsc.Tests
         [Fact]
         public void SettingsDialogSavesBoxesAndProxyOnOk()
         {
+            Env.Ensure();
             string savedCsp = File.ReadAllText(Env.CspConfig);
             try
             {
